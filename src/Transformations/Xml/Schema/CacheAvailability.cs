@@ -1,0 +1,12 @@
+namespace Elnerex.Wildcat.AceClient.Transformations.Xml.Schema
+{
+    /// <summary>
+    /// Scope of a cached entry.
+    /// </summary>
+    public enum CacheAvailability
+    {
+        None,
+        Local,
+        Global
+    }
+}
