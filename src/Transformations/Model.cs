@@ -7,6 +7,7 @@ using System.Xml.XPath;
 
 using Elnerex.Wildcat.AceClient.Transformations.Xml.Schema;
 using Elnerex.Wildcat.AceClient.Transformations.Xml;
+using Elnerex.Wildcat.AceClient.Transformations.Context;
 
 #endregion
 
