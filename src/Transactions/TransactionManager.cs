@@ -276,10 +276,8 @@ namespace Elnerex.Wildcat.AceClient.Transactions
                     writer.Write("</ExecuteResponse>");
                     writer.Flush();
 
-                    // GetBuffer returns the whole internal buffer, which can include unused zero
-                    // bytes after the written data. LogDebugDelta replaces NUL characters for this
-                    // reason.
-                    playBackSucceeded = PlayTransaction(documentGuid, memoryStream.GetBuffer(), transactionId, userId, cameFromCurrentUser);
+                    // ToArray copies only the written bytes, not the unused end of the buffer.
+                    playBackSucceeded = PlayTransaction(documentGuid, memoryStream.ToArray(), transactionId, userId, cameFromCurrentUser);
                 }
             }
             else
@@ -610,7 +608,7 @@ namespace Elnerex.Wildcat.AceClient.Transactions
             string content;
             var formattedXml = false;
 
-            // NUL characters can come from padded buffers and would make XElement.Parse fail.
+            // NUL characters would make XElement.Parse fail.
             xml = xml.Replace('\0', ' ');
 
             try

@@ -85,7 +85,7 @@ namespace Elnerex.Wildcat.AceClient.Transformations.Context
 		/// the range of a long.
 		/// </summary>
 		private const long WeightCountMaximum = 0xffffffff;
-		private const string ApNamespace = "http://schemas.example/MindManager/Application/2003";
+		private const string ApNamespace = "http://schemas.elnerex.com/MindManager/Application/2003";
 		private const string LogCategoryName = "XSLT";
 
 

@@ -24,7 +24,7 @@ namespace Elnerex.Wildcat.AceClient.Transformations.Xml.Schema
 
         // Schema namespaces
         private const string CoreSchemaNamespace = "http://schemas.example/MindManager/Core/2003";
-        private const string ApplicationSchemaNamespace = "http://schemas.example/MindManager/Application/2003";
+        private const string ApplicationSchemaNamespace = "http://schemas.elnerex.com/MindManager/Application/2003";
 
         // Annotations
         private const string ContextAnnotation = "Context";
