@@ -88,7 +88,7 @@ help | quit";
                     case "presence": Print("GetPresenceListGuid", string.Join(",", _client.GetPresenceListGuid(a[1], a.Length > 2 && a[2] == "own"))); break;
                     case "subscribeaccount": _client.SubscribeToAccount(a[1]); break;
                     case "transform": _transactions.SetDenaliTransformEnabled(a[1] == "on"); break;
-                    case "publish": _transactions.PublishTransaction(a[1], a[2], ReadDelta(Rest(line, 3))); break;
+                    case "publish": _transactions.PublishTransaction(a[1], ReadDelta(Rest(line, 3)), a[2]); break;
                     case "clearpending": _transactions.ClearPendingTransactions(a[1]); break;
                     case "resend": _transactions.ResendPendingTransactions(a[1]); break;
                     case "getmax": Print("GetMaxDeltaCount", _transactions.GetMaxDeltaCount()); break;
