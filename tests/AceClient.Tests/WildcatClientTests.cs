@@ -1,10 +1,13 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
 using System.Xml.Linq;
 using Elnerex.Wildcat.AceClient.Transactions;
+using Elnerex.Wildcat.AceClient.Transformations;
 using Elnerex.Wildcat.AceClient.Xmpp;
 using Matrix;
 using Matrix.Xmpp;
@@ -34,6 +37,7 @@ namespace AceClient.Tests
         private readonly WildcatServer.Server _server;
         private readonly IWildcatClient _client;
         private readonly ITransactionManager _transactionManager;
+        private readonly ITransformationManager _transformationManager;
         private readonly RecordingClientHost _host = new RecordingClientHost();
         private readonly RecordingNotificationHost _notes = new RecordingNotificationHost();
         private readonly RecordingTransactionHost _transactions = new RecordingTransactionHost();
@@ -51,6 +55,7 @@ namespace AceClient.Tests
             var aceClient = new ElnerexAceClient();
             _client = aceClient.GetWildcatClient();
             _transactionManager = aceClient.GetTransactionManager();
+            _transformationManager = aceClient.GetTransformationManager();
             _client.SetHost(_host);
             _client.SetNotificationHost(_notes);
             _transactionManager.SetHost(_transactions);
@@ -242,6 +247,57 @@ namespace AceClient.Tests
             Assert.True(_server.DeleteNode("map-d"));
 
             Await(() => _host.Has("DocumentNodeDeleted map-d"));
+        }
+
+        /// <summary>
+        /// The whole program with transforms on: the schemas and the sample map loaded, host deltas going out as server
+        /// fragments with the attachment injected, and server fragments coming back in as host deltas.
+        /// </summary>
+        [Fact]
+        public void TransformedDeltasTravelBetweenTheHostAndTheServer()
+        {
+            const string Central = "1uNgs7RGTy6n+h3Wji+aZQ==", First = "hQ3i8wvIQv2dyFJUpy6S9w==";
+            const string Namespaces = " xmlns:m='http://schemas.vendor.example/Denali/Model/2005' xmlns:ap='http://schemas.elnerex.com/MindManager/Application/2003'";
+            string directory = Path.Combine(Path.GetTempPath(), "AceClientTests-" + Guid.NewGuid().ToString("N"));
+            string schemas = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Transformations", "Schemas");
+            string attachment = Path.Combine(directory, "note.txt");
+            Directory.CreateDirectory(directory);
+            File.WriteAllText(attachment, "attached");
+            _bob = new OtherUser(_url);
+            _bob.CreateNode("acc-t", true);
+            _bob.CreateNode("map-t", false);
+            _bob.PublishDelta("map-t", "b:1", "<m:Set" + Namespaces + "><m:Value OId='" + First + "' Path='Text/@PlainText'>Renamed</m:Value></m:Set>");
+            _transactionManager.SetDenaliTransformEnabled(true);
+            _transformationManager.AddSchema(File.ReadAllBytes(Path.Combine(schemas, "Core.xsd")));
+            _transformationManager.AddSchema(File.ReadAllBytes(Path.Combine(schemas, "Application.xsd")));
+            _transformationManager.InitializeSchemas();
+            _transformationManager.SetBinaryDirectory(directory);
+            Assert.True(_transformationManager.InitializeTransformationModel(Path.Combine(schemas, "SampleMap.xml"), "map-t"));
+            Connect();
+
+            OpenMap("map-t", "acc-t");
+            Assert.Contains("Play map-t b:1 <dlt:Delta", Assert.Single(_transactions.Calls));
+            Assert.Contains("<dlt:Modify OId=\"" + First + "\"><ap:Text PlainText=\"Renamed\" /></dlt:Modify>", _transactions.Calls[0]);
+
+            _transactionManager.PublishTransaction("map-t", "<dlt:Delta xmlns:dlt='http://schemas.acme.example/MindManager/Delta/2003'" + Namespaces + ">"
+                + "<dlt:Insert ParentOId='" + Central + "' ContainingProperty='SubTopics' Index='0'><ap:Topic OId='Vq3m0kq1SCyyYPl0rLwM1A=='><ap:Text PlainText='New idea'/></ap:Topic></dlt:Insert>"
+                + "<dlt:Modify OId='" + First + "'><ap:Text PlainText='Better'/><ap:AttachmentGroup><ap:AttachmentData FileName='note.txt' ExternalBinaryLocation='" + attachment + "'><ap:Base64/></ap:AttachmentData></ap:AttachmentGroup></dlt:Modify></dlt:Delta>", "s:1");
+            Await(() => Has(_transactions.Calls, "Published s:1"));
+            string published = _bob.Request(IqType.Get, "<pubsub xmlns='" + PubSubNs + "'><items node='map-t'><item id='s:1'/></items></pubsub>").ToString();
+            Assert.Contains("Type=\"Topic\"", published);
+            Assert.Contains(">" + Convert.ToBase64String(Encoding.UTF8.GetBytes("attached")) + "</m:Binary>", published);
+
+            _bob.PublishDelta("map-t", "b:2", "<m:Set" + Namespaces + "><m:Binary OId='" + First + "' Path='AttachmentGroup/AttachmentData/Base64' FileName='c.txt'>"
+                + Convert.ToBase64String(Encoding.UTF8.GetBytes("from bob")) + "</m:Binary></m:Set>");
+            Await(() => _transactions.Calls.Any(c => c.StartsWith("Play map-t b:2")));
+            string location = XElement.Parse(_transactions.Calls.Last(c => c.StartsWith("Play map-t b:2")).Substring("Play map-t b:2 ".Length))
+                .Descendants().Single(e => e.Name.LocalName == "AttachmentData").Attribute("ExternalBinaryLocation").Value;
+            Assert.Equal("from bob", File.ReadAllText(location));
+
+            _client.SendSaveNotification("map-t", "acc-t", "b:2", true);
+            Await(() => _host.Has("RetractedItems map-t True None"));
+            Assert.DoesNotContain(_bob.Request(IqType.Get, "<pubsub xmlns='" + PubSubNs + "'><items node='map-t'/></pubsub>").Descendants(), e => e.Name.LocalName == "item");
+            Directory.Delete(directory, true);
         }
 
         private void Connect()
