@@ -289,9 +289,9 @@ namespace AceClient.Tests
 
             _bob.PublishDelta("map-t", "b:2", "<m:Set" + Namespaces + "><m:Binary OId='" + First + "' Path='AttachmentGroup/AttachmentData/Base64' FileName='c.txt'>"
                 + Convert.ToBase64String(Encoding.UTF8.GetBytes("from bob")) + "</m:Binary></m:Set>");
-            Await(() => _transactions.Calls.Any(c => c.StartsWith("Play map-t b:2")));
-            string location = XElement.Parse(_transactions.Calls.Last(c => c.StartsWith("Play map-t b:2")).Substring("Play map-t b:2 ".Length))
-                .Descendants().Single(e => e.Name.LocalName == "AttachmentData").Attribute("ExternalBinaryLocation").Value;
+            string played = null;
+            Await(() => { lock (_transactions.Calls) return (played = _transactions.Calls.FirstOrDefault(c => c.StartsWith("Play map-t b:2 "))) != null; });
+            string location = XElement.Parse(played.Substring("Play map-t b:2 ".Length)).Descendants().Single(e => e.Name.LocalName == "AttachmentData").Attribute("ExternalBinaryLocation").Value;
             Assert.Equal("from bob", File.ReadAllText(location));
 
             _client.SendSaveNotification("map-t", "acc-t", "b:2", true);
