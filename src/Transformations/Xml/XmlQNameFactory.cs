@@ -13,11 +13,6 @@ namespace Elnerex.Wildcat.AceClient.Transformations.Xml
         /// can compare by reference as well as by Equals. A null ns or localName throws, because
         /// both are used as Dictionary keys.
         /// </summary>
-        internal static XmlQualifiedName GetXmlQualifiedName(string localName)
-        {
-            return GetXmlQualifiedName(localName, ApplicationNamespace);
-        }
-
         internal static XmlQualifiedName GetXmlQualifiedName(string localName, string ns)
         {
             // Names are grouped by namespace first, so each namespace gets its own inner table the
@@ -36,8 +31,13 @@ namespace Elnerex.Wildcat.AceClient.Transformations.Xml
         }
 
         /// <summary>
-        /// The Application namespace that outbound binding qualifies type names with.
+        /// Qualifies the name with the Application namespace, as outbound binding does.
         /// </summary>
+        internal static XmlQualifiedName GetXmlQualifiedName(string localName)
+        {
+            return GetXmlQualifiedName(localName, ApplicationNamespace);
+        }
+
         internal const string ApplicationNamespace = "http://schemas.elnerex.com/MindManager/Application/2003";
 
         private static Dictionary<string, Dictionary<string, XmlQualifiedName>> _qualifiedNames =
