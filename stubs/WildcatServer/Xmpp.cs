@@ -195,6 +195,7 @@ namespace WildcatServer
             else
             {
                 var jid = (string)op.Attribute("jid") ?? session.Jid;
+                var ids = op.Elements(PubSubNs + "item").Select(i => (string)i.Attribute("id")).ToList();
                 switch (op.Name.LocalName)
                 {
                     case "subscribe":
@@ -226,13 +227,11 @@ namespace WildcatServer
                         Publish(name, node, item);
                         break;
                     case "items":
-                        var ids = op.Elements(PubSubNs + "item").Select(i => (string)i.Attribute("id")).ToList();
                         Result(session, iq, PubSubJid, new XElement(PubSubNs + "pubsub", new XElement(PubSubNs + "items", new XAttribute("node", name),
                             node.Items.Where(i => ids.Count == 0 || ids.Contains((string)i.Attribute("id"))).Select(i => new XElement(i)))));
                         break;
                     case "retract":
-                        var retracted = op.Elements(PubSubNs + "item").Select(i => (string)i.Attribute("id")).ToList();
-                        node.Items.RemoveAll(i => retracted.Contains((string)i.Attribute("id")));
+                        node.Items.RemoveAll(i => ids.Contains((string)i.Attribute("id")));
                         Result(session, iq, PubSubJid);
                         break;
                     default:

@@ -30,6 +30,8 @@ namespace AceClient.Tests
 
         public void OnPlayTransactionFailed(string documentGuid, string transactionId, string exceptionMessage, string stackTrace) { Add("PlayFailed " + documentGuid + " " + transactionId + " " + exceptionMessage); }
 
+        public bool Has(string call) { lock (Calls) return Calls.Contains(call); }
+
         private void Add(string call) { lock (Calls) Calls.Add(call); }
     }
 

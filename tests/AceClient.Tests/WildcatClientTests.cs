@@ -133,9 +133,9 @@ namespace AceClient.Tests
             _transactionManager.PublishTransaction("map-p", "<a/>", "s:1");
             _bob.PublishDelta("map-p", "s:2", "<b/>");
 
-            Await(() => Has(_transactions.Calls, "Published s:1"));
+            Await(() => _transactions.Has("Published s:1"));
             Await(() => _bob.Got("<item id=\"s:1\""));
-            Await(() => Has(_transactions.Calls, "PlayFromUser map-p s:2 bob <b/>"));
+            Await(() => _transactions.Has("PlayFromUser map-p s:2 bob <b/>"));
         }
 
         [Fact]
@@ -282,7 +282,7 @@ namespace AceClient.Tests
             _transactionManager.PublishTransaction("map-t", "<dlt:Delta xmlns:dlt='http://schemas.acme.example/MindManager/Delta/2003'" + Namespaces + ">"
                 + "<dlt:Insert ParentOId='" + Central + "' ContainingProperty='SubTopics' Index='0'><ap:Topic OId='Vq3m0kq1SCyyYPl0rLwM1A=='><ap:Text PlainText='New idea'/></ap:Topic></dlt:Insert>"
                 + "<dlt:Modify OId='" + First + "'><ap:Text PlainText='Better'/><ap:AttachmentGroup><ap:AttachmentData FileName='note.txt' ExternalBinaryLocation='" + attachment + "'><ap:Base64/></ap:AttachmentData></ap:AttachmentGroup></dlt:Modify></dlt:Delta>", "s:1");
-            Await(() => Has(_transactions.Calls, "Published s:1"));
+            Await(() => _transactions.Has("Published s:1"));
             string published = _bob.Request(IqType.Get, "<pubsub xmlns='" + PubSubNs + "'><items node='map-t'><item id='s:1'/></items></pubsub>").ToString();
             Assert.Contains("Type=\"Topic\"", published);
             Assert.Contains(">" + Convert.ToBase64String(Encoding.UTF8.GetBytes("attached")) + "</m:Binary>", published);
@@ -326,14 +326,6 @@ namespace AceClient.Tests
         private static void Await(Func<bool> condition)
         {
             Assert.True(Wait.WaitFor(condition, Timeout));
-        }
-
-        private static bool Has(List<string> calls, string call)
-        {
-            lock (calls)
-            {
-                return calls.Contains(call);
-            }
         }
 
         /// <summary>
