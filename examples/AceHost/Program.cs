@@ -18,7 +18,7 @@ namespace AceHost
     {
         private const string Usage =
 @"IWildcatClient:
-  connect <user> <password> <domain> <boshUrl> <userAgent> <display name...>   ("" is an empty argument)
+  connect <user> <password> <domain> <boshUrl> <userAgent> <display name...>   ("""" is an empty argument)
   disconnect | openmap <map> <account> [readonly] | closemap <map> | lastdelta <map>
   savenotice <map> <account> <lastSavedDeltaId> <retract: true|false>
   presence <map> [own] | subscribeaccount <account>

@@ -68,9 +68,10 @@ namespace WildcatServer
                 {
                     context = _listener.GetContext();
                 }
-                catch (Exception)
+                catch (Exception e)
                 {
-                    if (!_listener.IsListening)
+                    // Mono's HttpListener still reports IsListening after Close; its GetContext then throws ObjectDisposedException.
+                    if (e is ObjectDisposedException || !_listener.IsListening)
                     {
                         return;
                     }

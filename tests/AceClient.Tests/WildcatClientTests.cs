@@ -94,7 +94,7 @@ namespace AceClient.Tests
 
             OpenMap("map-new", "acc");
 
-            Assert.True(_host.Has("SubscribedToMap map-new True None"));
+            Await(() => _host.Has("SubscribedToMap map-new True None"));
         }
 
         [Fact]
