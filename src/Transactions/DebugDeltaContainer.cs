@@ -20,8 +20,8 @@ namespace Elnerex.Wildcat.AceClient.Transactions
             set
             {
                 // A zero or negative value turns recording off and drops all history. Raising the
-                // value keeps the records already held, but lowering it does not trim lists that
-                // are already longer.
+                // value keeps the records already held; after lowering it, a longer list is trimmed
+                // to the new value when its document's next record is added.
                 if (value <= 0)
                 {
                     _maxCount = 0;
@@ -70,10 +70,10 @@ namespace Elnerex.Wildcat.AceClient.Transactions
                 List<DebugDelta> queue;
                 if (_deltaDictionary.TryGetValue(documentGuid, out queue))
                 {
-                    // Drops the oldest record when the list is full: with MaxCount 3 and three
-                    // records held, a fourth removes the first. This checks for equality only, so
-                    // a list that grew longer under a higher cap is not trimmed.
-                    if (_maxCount == queue.Count)
+                    // Drops the oldest records when the list is full: with MaxCount 3 and three
+                    // records held, a fourth removes the first. A list that grew longer under a
+                    // higher cap loses as many as it takes to make room.
+                    while (queue.Count >= _maxCount)
                     {
                         queue.RemoveAt(0);
                     }

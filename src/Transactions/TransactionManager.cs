@@ -522,9 +522,9 @@ namespace Elnerex.Wildcat.AceClient.Transactions
                 return;
             }
 
-            // The collection is enumerated live. Sending synchronously while a completion callback
-            // removes the delta would make the enumeration throw.
-            foreach (PendingDelta delta in _pendingDeltas.Where(item => item.DocumentGuid == documentGuid))
+            // A copy is enumerated, because a send that completes synchronously removes its delta
+            // from the collection through the completion callback.
+            foreach (PendingDelta delta in _pendingDeltas.Where(item => item.DocumentGuid == documentGuid).ToList())
             {
                 if (_denaliTransformEnabled == false)
                 {

@@ -19,7 +19,7 @@ namespace Elnerex.Wildcat.AceClient.Xmpp
             {
                 StringWriter writer = new StringWriter();
                 XmlWriter xmlWriter = XmlWriter.Create(writer);
-                iq.Error.Document.WriteTo(xmlWriter);
+                iq.Error.WriteTo(xmlWriter);
                 xmlWriter.Close();
                 errText = writer.ToString();
             }

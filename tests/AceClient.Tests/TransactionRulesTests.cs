@@ -14,10 +14,16 @@ namespace AceClient.Tests
         private readonly List<string> _sent = new List<string>();
         private readonly RecordingTransactionHost _host = new RecordingTransactionHost();
         private readonly ITransactionManager _manager;
+        private bool _publishedAtOnce;
 
         public TransactionRulesTests()
         {
-            var manager = new TransactionManager(new TransformationManager(), (doc, delta, txId) => _sent.Add(doc + "|" + delta + "|" + txId));
+            var manager = new TransactionManager(new TransformationManager(), (doc, delta, txId) =>
+            {
+                _sent.Add(doc + "|" + delta + "|" + txId);
+                if (_publishedAtOnce)
+                    Manager.OnDeltaPublished(true, txId);
+            });
             manager.SetHost(_host);
             manager.SetDenaliTransformEnabled(false);
             _manager = manager;
@@ -64,6 +70,20 @@ namespace AceClient.Tests
             _manager.ClearPendingTransactions("doc");
             Assert.Equal(0, _manager.GetPendingDeltaCount("doc"));
             Assert.Equal(1, _manager.GetPendingDeltaCount("other"));
+        }
+
+        [Fact]
+        public void ResendWhenEachSendIsAcknowledgedAtOnce_SendsEveryPendingDelta()
+        {
+            _manager.PublishTransaction("doc", "<a/>", "s:1");
+            _manager.PublishTransaction("doc", "<c/>", "s:2");
+            _sent.Clear();
+            _publishedAtOnce = true;
+
+            _manager.ResendPendingTransactions("doc");
+
+            Assert.Equal(new[] { "doc|<a/>|s:1", "doc|<c/>|s:2" }, _sent);
+            Assert.Equal(0, _manager.GetPendingDeltaCount("doc"));
         }
 
         [Fact]

@@ -124,6 +124,13 @@ namespace AceClient.Tests
 
             Assert.Contains("Type=\"Topic\" Weight=\"2147483648\"", withSchemas.Sent[0]);
             Assert.DoesNotContain("Weight=", withoutSchemas.Sent[0]);
+
+            // Comments among property annotations are passed over.
+            var annotated = new ElnerexAceClient().GetTransformationManager();
+            annotated.AddSchema(File.ReadAllBytes(Path.Combine(SchemaDirectory, "Core.xsd")));
+            annotated.AddSchema(Encoding.UTF8.GetBytes("<xs:schema xmlns:xs='http://www.w3.org/2001/XMLSchema' targetNamespace='urn:annotated'><xs:complexType name='Note'>"
+                + "<xs:annotation><xs:appinfo><PropertyAnnotations><!-- text --><Text Immutable='true'/></PropertyAnnotations></xs:appinfo></xs:annotation></xs:complexType></xs:schema>"));
+            annotated.InitializeSchemas();
         }
 
         [Fact]
@@ -180,14 +187,20 @@ namespace AceClient.Tests
         }
 
         [Fact]
-        public void PublishOfADeltaTheStylesheetCannotTake_ReportsPublishFailedAndSendsNothing()
+        public void PublishOfADeltaTheStylesheetCannotTakeOrOfAnUnreadableFile_ReportsPublishFailedAndSendsNothing()
         {
             var side = new Side(_binaries);
 
             side.Transactions.PublishTransaction(Doc, Delta("<dlt:Modify OId=\"" + NewTopic + "\"><ap:Text PlainText=\"x\"/></dlt:Modify>"), "s:1");
+            using (File.Open(_file, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+            {
+                side.Transactions.PublishTransaction(Doc, Delta(FileAttachment()), "s:2");
+            }
 
             Assert.Empty(side.Sent);
-            Assert.StartsWith("PublishFailed s:1 Unknown object: " + NewTopic, Assert.Single(side.Host.Calls));
+            Assert.Equal(2, side.Host.Calls.Count);
+            Assert.StartsWith("PublishFailed s:1 Unknown object: " + NewTopic, side.Host.Calls[0]);
+            Assert.StartsWith("PublishFailed s:2 No data for attachment: b.txt", side.Host.Calls[1]);
         }
 
         [Fact]

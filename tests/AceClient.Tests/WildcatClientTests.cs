@@ -85,6 +85,7 @@ namespace AceClient.Tests
             Assert.True(_client.Connect("alice@x.com", "wrong", Domain, _url, "AceClient.Tests", "Alice"));
 
             Await(() => _host.Has("Connected False XmppAuthorizationFailed"));
+            ((IDisposable)_client).Dispose();
         }
 
         [Fact]

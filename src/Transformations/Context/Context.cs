@@ -177,6 +177,8 @@ namespace Elnerex.Wildcat.AceClient.Transformations.Context
                             }
                             catch (Exception ex)
                             {
+                                // A file that can't be read gives no data, so nothing is hashed or cached.
+                                binary = new byte[0];
                                 ClientLogManager.LogWriter.Log(LogLevel.Error, "XSLT", delegate { return LogFormatter.LogWithDescription(LogLevel.Error, "Exception: " + ex.Message + " when getting binary: " + path, "XSLT", "Context.GetBinaryData"); });
                             }
                         }
@@ -230,11 +232,18 @@ namespace Elnerex.Wildcat.AceClient.Transformations.Context
 
             if (test.Length == CacheInfoKey.IdLength)
             {
-                byte[] guidBuffer = Convert.FromBase64String(test);
-                if (guidBuffer.Length == 16)
+                try
                 {
-                    Guid illicit = new Guid(guidBuffer);
-                    guidIsValid = true;
+                    byte[] guidBuffer = Convert.FromBase64String(test);
+                    if (guidBuffer.Length == 16)
+                    {
+                        Guid illicit = new Guid(guidBuffer);
+                        guidIsValid = true;
+                    }
+                }
+                catch (FormatException)
+                {
+                    // Text of the id length that is not Base64 is no guid.
                 }
             }
 

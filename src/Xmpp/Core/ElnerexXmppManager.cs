@@ -81,6 +81,8 @@ namespace Elnerex.Wildcat.AceClient.Xmpp.Core
 		{
 			LogWriter.LogError("Xmpp Failed To Bind", _logWriterDescription, AceClientLogCategory.Xmpp);
 			DisposeConnectionTimer();
+			Terminate();
+			OnFailedToConnect(ApplicationExceptionType.XmppError);
 		}
 
 		private void OnBind(object sender, JidEventArgs e)
@@ -95,6 +97,7 @@ namespace Elnerex.Wildcat.AceClient.Xmpp.Core
 		private void OnAuthError(object sender, SaslEventArgs e)
 		{
 			LogWriter.LogError("Authorization error", _logWriterDescription, AceClientLogCategory.Xmpp);
+			DisposeConnectionTimer();
 			Terminate();
 			OnFailedToConnect(ApplicationExceptionType.XmppAuthorizationFailed);
 		}
@@ -203,6 +206,11 @@ namespace Elnerex.Wildcat.AceClient.Xmpp.Core
 
 		private void RemoveXmppClientEventHandlers()
 		{
+			// Terminate has already dropped the client, e.g. after a failed connect or a close.
+			if (XmppClient == null)
+			{
+				return;
+			}
 			XmppClient.OnError -= OnError;
 			XmppClient.OnClose -= OnClose;
 			XmppClient.OnAuthError -= OnAuthError;

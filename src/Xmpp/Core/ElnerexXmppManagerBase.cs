@@ -98,10 +98,11 @@ namespace Elnerex.Wildcat.AceClient.Xmpp.Core
 			{
 				if (disposing)
 				{
-					_wildcatPresenceManager.Dispose();
-					_wildcatPubSubManager.Dispose();
-					_wildcatDiscoManager.Dispose();
-					_xmppClient.Dispose();
+					// All null once Terminate has run.
+					_wildcatPresenceManager?.Dispose();
+					_wildcatPubSubManager?.Dispose();
+					_wildcatDiscoManager?.Dispose();
+					_xmppClient?.Dispose();
 
 					_wildcatPresenceManager = null;
 					_wildcatPubSubManager = null;
@@ -329,6 +330,10 @@ namespace Elnerex.Wildcat.AceClient.Xmpp.Core
 			if (succeded)
 			{
 				_host.OnPendingDeltasLoaded(mapGuid, true, ApplicationExceptionType.None);
+			}
+			else
+			{
+				_host.OnPendingDeltasLoaded(mapGuid, false, ApplicationExceptionType.XmppError);
 			}
 		}
 

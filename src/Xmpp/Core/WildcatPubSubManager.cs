@@ -260,9 +260,9 @@ namespace Elnerex.Wildcat.AceClient.Xmpp.Core
                 var pubSubIq = new PubSubIq { From = ClientJid, To = PubSubServiceJid, Type = IqType.Get };
                 pubSubIq.PubSub.Add(getPayloadItems);
 
-                // No state is passed; OnGetPayload takes the map from the node attribute of the
-                // reply.
-                XmppClient.IqFilter.SendIq(pubSubIq, OnGetPayload);
+                // The map is the state for an error reply; a result gives OnGetPayload the map
+                // from its node attribute.
+                XmppClient.IqFilter.SendIq(pubSubIq, OnGetPayload, mapGuid);
             }
 		}
 
@@ -272,7 +272,7 @@ namespace Elnerex.Wildcat.AceClient.Xmpp.Core
 			var items = new Items { Node = mapGuid };
 			var pubsub = new PubSubIq { From = ClientJid, To = PubSubServiceJid, Type = IqType.Get };
 			pubsub.PubSub.Add(items);
-            XmppClient.IqFilter.SendIq(pubsub, OnGetAllItemsList);
+            XmppClient.IqFilter.SendIq(pubsub, OnGetAllItemsList, mapGuid);
 		}
 
 		public void OnDocumentSaved(string mapGuid, List<string> deltaIdsSaved)
@@ -489,7 +489,7 @@ namespace Elnerex.Wildcat.AceClient.Xmpp.Core
                     // Loading of the map ends when the last id given to LoadMapHelper comes back.
                     if (_loadMapHelpers.ContainsKey(mapGuid) && _loadMapHelpers[mapGuid].RemoveId(deltaId) == 0)
                     {
-                        OnPayloadDataProcessed(true, mapGuid);
+                        OnPayloadDataProcessed?.Invoke(true, mapGuid);
                         _loadMapHelpers.Remove(mapGuid);
                     }
                 }
@@ -497,6 +497,12 @@ namespace Elnerex.Wildcat.AceClient.Xmpp.Core
             else
             {
                 LogError("Unable to get delta");
+                // A failed payload ends the map's loading as failed; its state is the map.
+                var mapGuid = e.State as string;
+                if (mapGuid != null && _loadMapHelpers.Remove(mapGuid))
+                {
+                    OnPayloadDataProcessed?.Invoke(false, mapGuid);
+                }
             }
         }
 
@@ -522,7 +528,11 @@ namespace Elnerex.Wildcat.AceClient.Xmpp.Core
             }  
             else
             {
+                var mapGuid = e.State as string;
                 LogError("Error getting all items list");
+                // The map no longer counts as loading, and its loading ends as failed.
+                _delayedItemsMap.Remove(mapGuid);
+                OnPayloadDataProcessed?.Invoke(false, mapGuid);
             }
 		}
 

@@ -53,7 +53,7 @@ namespace Elnerex.Wildcat.AceClient.Xmpp.EventHandlers
     private const string PRESENCE_FROM_ATTRIBUTE = "from";
 
     private const string ACCOUNT_TITLE  = "Application Messages and Events";
-    private const string ACCOUNT_TYPE   = "'http://jabber.org/protocol/xhtml-im";
+    private const string ACCOUNT_TYPE   = "http://jabber.org/protocol/xhtml-im";
     #endregion
 
     #region Fields

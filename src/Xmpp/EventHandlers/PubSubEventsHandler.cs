@@ -73,6 +73,7 @@ namespace Elnerex.Wildcat.AceClient.Xmpp.EventHandlers
         private const string PRESENCE_DISPLAY_NAME_ATTRIBUTE = "name";
         private const string PRESENCE_ID_ATTRIBUTE = "id";
         private const string PRESENCE_TAG = "presence";
+        private const string PUBSUB_CONFIGURE_NODE = "configure";
         private const string PUBSUB_DELTA_NODE = "delta";
         private const string PUBSUB_EVENT_NODE = "event";
         private const string PUBSUB_FROM_ATTRIBUTE = "from";
@@ -386,9 +387,8 @@ namespace Elnerex.Wildcat.AceClient.Xmpp.EventHandlers
 
                                                     if (eventTypeEnum == EventNotificationType.EventNotificationTypeWelcome)
                                                     {
-                                                        // Host is checked but NotificationHost is the one
-                                                        // called, so both must be set for a welcome.
-                                                        if (_wildCatClient.Host != null)
+                                                        // NotificationHost is the one told of a welcome.
+                                                        if (_wildCatClient.NotificationHost != null)
                                                         {
                                                             _wildCatClient.NotificationHost.OnWelcomeMessage(itemGuid);
                                                             // Subscribing after the host is told lets later
@@ -1150,12 +1150,20 @@ namespace Elnerex.Wildcat.AceClient.Xmpp.EventHandlers
         }
 
         /// <summary>
-        /// Reads the node id from the reply's "node" attribute. On success it claims ownership with
-        /// this client's JID and subscribes without a reply handler.
+        /// Reads the node id from the "node" attribute of the reply's configure element. On success
+        /// it claims ownership with this client's JID and subscribes without a reply handler.
         /// </summary>
         internal void OnRequestNodeConfiguration(Object sender, IqEventArgs e)
         {
-            string mapGuid = e.Iq.GetAttribute(PUBSUB_NODE_ATTRIBUTE);
+            string mapGuid = null;
+            foreach (XElement configureElement in e.Iq.Descendants())
+            {
+                if (configureElement.Name.LocalName == PUBSUB_CONFIGURE_NODE && configureElement.Attribute(PUBSUB_NODE_ATTRIBUTE) != null)
+                {
+                    mapGuid = configureElement.Attribute(PUBSUB_NODE_ATTRIBUTE).Value;
+                    break;
+                }
+            }
             if (e.Iq.Type == IqType.result)
             {
                 Data data = new Data(FormType.submit);
@@ -1257,7 +1265,7 @@ namespace Elnerex.Wildcat.AceClient.Xmpp.EventHandlers
         {
             Presence presence = new Presence(PresenceType.unknown);
             XmppXElement html = new XmppXElement("http://jabber.org/protocol/xhtml-im", "html");
-            XmppXElement body = new XmppXElement("http://www/w3/org/1999/xhtml", "body");
+            XmppXElement body = new XmppXElement("http://www.w3.org/1999/xhtml", "body");
             XmppXElement list = new XmppXElement(ORDERED_LIST_ELEMENTNAME);
 
             XmppXElement fileName = new XmppXElement(HEADER_ELEMENTNAME);

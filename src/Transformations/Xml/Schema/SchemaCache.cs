@@ -120,8 +120,8 @@ namespace Elnerex.Wildcat.AceClient.Transformations.Xml.Schema
 
         public void InitializeSchemas()
         {
-            // The caches are built at most once. With no schema added this does nothing, and later
-            // calls return without rebuilding.
+            // The caches are built once for the schemas added. With no schema added this does
+            // nothing, and later calls return without rebuilding until DropSchemas is called.
             if (_schemaSet != null && !_schemaInitialized)
             {
                 InitializeSchema();
@@ -150,6 +150,9 @@ namespace Elnerex.Wildcat.AceClient.Transformations.Xml.Schema
         public void DropSchemas()
         {
             _schemaSet = null;
+            _schemaInitialized = false;
+            _schemaOrder = new Dictionary<XmlQualifiedName, IList<SchemaTypeParticle>>();
+            _nameToTypeDictionary = new Dictionary<XmlQualifiedName, XmlQualifiedName>();
             _annotations = new Dictionary<XmlQualifiedName, Dictionary<string, Dictionary<string, string>>>();
             _containersByObject = new Dictionary<XmlQualifiedName, IDictionary<XmlQualifiedName, string>>();
             _linkTypes = new List<XmlQualifiedName>();
@@ -334,8 +337,8 @@ namespace Elnerex.Wildcat.AceClient.Transformations.Xml.Schema
             string newKey = keySoFar + node.LocalName;
 
             // Only nodes that carry attributes get a dictionary. A node with no attributes still
-            // passes its name into the keys of its children.
-            if (node.Attributes.Count > 0)
+            // passes its name into the keys of its children; comments and text have none.
+            if (node.Attributes != null && node.Attributes.Count > 0)
             {
                 // When the same path appears more than once, its attributes are merged into one
                 // dictionary. A repeated attribute name keeps the last value read.
