@@ -499,7 +499,7 @@ namespace Elnerex.Wildcat.AceClient.Xmpp.Core
                 LogError("Unable to get delta");
                 // A failed payload ends the map's loading as failed; its state is the map.
                 var mapGuid = e.State as string;
-                if (mapGuid != null && _loadMapHelpers.Remove(mapGuid))
+                if (_loadMapHelpers.Remove(mapGuid))
                 {
                     OnPayloadDataProcessed?.Invoke(false, mapGuid);
                 }
