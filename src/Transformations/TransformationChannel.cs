@@ -70,7 +70,7 @@ namespace Elnerex.Wildcat.AceClient.Transformations
         #region Model transformations
 		internal bool InitializeModelFromFile(string path)
 		{
-			ClientLogManager.LogWriter.Log(LogLevel.Error, "XSLT", 
+			ClientLogManager.LogWriter.Log(LogLevel.Debug, "XSLT", 
                     () => LogFormatter.LogWithType(LogLevel.Debug, "InitializeModelFromFile", "XSLT"));
 
             XPathDocument document = null;

@@ -50,7 +50,8 @@ namespace Elnerex.Wildcat.AceClient.Transformations
                     result = false;
                 }
 
-                _channels[documentGuid] = channel;
+                if (result)
+                    _channels[documentGuid] = channel;
             }
 
             return result;

@@ -165,7 +165,7 @@ namespace Elnerex.Wildcat.AceClient.Transformations.Context
 					ulong positiveSpace;
 					if (position == 0)
 					{
-						positiveSpace = (ulong)Siblings[0].Weight - long.MaxValue;
+						positiveSpace = (ulong)(Siblings[0].Weight - long.MinValue);
 						if (positiveSpace > WeightIncrement)
 							// Plenty of space, use normal equal spacing
 							_weight = Siblings[0].Weight - WeightIncrement;
