@@ -237,7 +237,6 @@ namespace Elnerex.Wildcat.AceClient.Transformations.Context
                     byte[] guidBuffer = Convert.FromBase64String(test);
                     if (guidBuffer.Length == 16)
                     {
-                        Guid illicit = new Guid(guidBuffer);
                         guidIsValid = true;
                     }
                 }

@@ -61,8 +61,6 @@ namespace Elnerex.Wildcat.AceClient.Transformations.Context
 
         #region XSLT Functions
 
-        #region XSLT FUNCTIONS
-
         // If the xpath is interrogating a revert delta, set a variable along those lines.
         public bool SetRevertHappened(string happened)
         {
@@ -144,7 +142,7 @@ namespace Elnerex.Wildcat.AceClient.Transformations.Context
                             base64Guid,
                             parentBase64Guid,
                             containingProperty,
-                            Channel.DocumentId); ;
+                            Channel.DocumentId);
                         return LogFormatter.LogWithDescription(
                                 LogLevel.Debug,
                                 msg,
@@ -368,7 +366,7 @@ namespace Elnerex.Wildcat.AceClient.Transformations.Context
                 else
                 {
                     Guid topicId = new Guid(Convert.FromBase64String(base64Guid));
-                    ModelObject obj = (ModelObject)DataModel.GetModelObject(topicId);
+                    ModelObject obj = DataModel.GetModelObject(topicId);
                     if (obj != null)
                     {
                         obj.Weight = Int64.Parse(weight);
@@ -392,7 +390,7 @@ namespace Elnerex.Wildcat.AceClient.Transformations.Context
         public bool MakeWeight(string base64Guid)
         {
             Guid topicId = new Guid(Convert.FromBase64String(base64Guid));
-            ModelObject obj = (ModelObject)DataModel.GetModelObject(topicId);
+            ModelObject obj = DataModel.GetModelObject(topicId);
             // An object with no sibling list keeps its current weight.
             if (obj.Siblings != null)
             {
@@ -406,10 +404,9 @@ namespace Elnerex.Wildcat.AceClient.Transformations.Context
         public string GetIndexInProperty(string base64Guid)
         {
             Guid topicId = new Guid(Convert.FromBase64String(base64Guid));
-            ModelObject obj = (ModelObject)DataModel.GetModelObject(topicId);
+            ModelObject obj = DataModel.GetModelObject(topicId);
             // Returns "-1" if the object is not among its own siblings.
-            string index = obj.Siblings.IndexOf(obj).ToString();
-            return index;
+            return obj.Siblings.IndexOf(obj).ToString();
         }
 
         public bool InbindIndex(string base64Guid, string propertyName, string index)
@@ -663,13 +660,13 @@ namespace Elnerex.Wildcat.AceClient.Transformations.Context
         {
             Guid topicId = new Guid(Convert.FromBase64String(GuidFromId(base64Guid)));
             ModelObject obj = DataModel.GetModelObject(topicId);
-            string setting = obj.GetCurrentGroupIndex();
-            if (String.IsNullOrEmpty(setting))
+            string groupIndex = obj.GetCurrentGroupIndex();
+            if (String.IsNullOrEmpty(groupIndex))
             {
                 // A missing group index is treated as group "0".
-                setting = 0.ToString();
+                groupIndex = 0.ToString();
             }
-            return setting;
+            return groupIndex;
         }
 
         public string GetViewIndexForMapViewGroup(string base64Guid)
@@ -743,13 +740,13 @@ namespace Elnerex.Wildcat.AceClient.Transformations.Context
         {
             Guid topicId = new Guid(Convert.FromBase64String(GuidFromId(base64Guid)));
             ModelObject obj = DataModel.GetModelObject(topicId);
-            string setting = obj.GetCurrentValueIndex();
+            string valueIndex = obj.GetCurrentValueIndex();
             // Unlike GetGroupIndex, an empty string is kept and only null falls back to "0".
-            if (setting == null)
+            if (valueIndex == null)
             {
-                setting = 0.ToString();
+                valueIndex = 0.ToString();
             }
-            return setting;
+            return valueIndex;
         }
 
         public string GetValueIndexPath(string base64Guid)
@@ -763,8 +760,8 @@ namespace Elnerex.Wildcat.AceClient.Transformations.Context
         {
             Guid topicId = new Guid(Convert.FromBase64String(GuidFromId(base64Guid)));
             ModelObject obj = DataModel.GetModelObject(topicId);
-            string setting = obj.GetCurrentValueIndexPath() ?? string.Empty;
-            return ModelObject.IndexPathToSchemaPath(setting, obj.GetCurrentValueName().Name);
+            string valueIndexPath = obj.GetCurrentValueIndexPath() ?? string.Empty;
+            return ModelObject.IndexPathToSchemaPath(valueIndexPath, obj.GetCurrentValueName().Name);
         }
 
         public string GetSchemaPathFromIndexPath(string indexPath, string elementName)
@@ -859,7 +856,6 @@ namespace Elnerex.Wildcat.AceClient.Transformations.Context
             return filePath;
         }
 
-        #endregion
         #endregion
 
         /// <summary>

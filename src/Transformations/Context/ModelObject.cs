@@ -723,8 +723,7 @@ namespace Elnerex.Wildcat.AceClient.Transformations.Context
 		{
 			if (_schemaCache.ContainersByObject[TypeName].ContainsKey(objectType))
 			{
-				string path = _schemaCache.ContainersByObject[TypeName][objectType];
-				return path;
+				return _schemaCache.ContainersByObject[TypeName][objectType];
 			}
 			else
 				return string.Empty;

@@ -69,8 +69,8 @@ namespace Elnerex.Wildcat.AceClient.Transformations.Context
         {
             // The Base64 text must decode to exactly 16 bytes, or the Guid constructor throws
             // ArgumentException.
-            Guid targetGuid = new Guid(Convert.FromBase64String(base64Guid));
-            DataModel.NewRelationship(targetGuid, Channel.DocumentId, relationshipNode);
+            Guid relationshipGuid = new Guid(Convert.FromBase64String(base64Guid));
+            DataModel.NewRelationship(relationshipGuid, Channel.DocumentId, relationshipNode);
 
             return base64Guid;
         }
@@ -133,8 +133,8 @@ namespace Elnerex.Wildcat.AceClient.Transformations.Context
             ClientLogManager.LogWriter.Log(LogLevel.XSLTInfo, "XSLT",
                 delegate
                 {
-                    string e = string.Format("{3}: Connect relationship {0}[{1}] to {2}", base64Guid, connectionIndex, objectBase64Guid, Channel.DocumentId);
-                    return LogFormatter.LogWithDescription(LogLevel.XSLTInfo, e, "XSLT", e);
+                    string msg = string.Format("{3}: Connect relationship {0}[{1}] to {2}", base64Guid, connectionIndex, objectBase64Guid, Channel.DocumentId);
+                    return LogFormatter.LogWithDescription(LogLevel.XSLTInfo, msg, "XSLT", msg);
                 });
 
             // The result is the connection id, so the stylesheet can use it directly as the node
@@ -145,9 +145,9 @@ namespace Elnerex.Wildcat.AceClient.Transformations.Context
         public String GetNextRelationshipId(String base64Guid)
         {
             Guid id = new Guid(Convert.FromBase64String(base64Guid));
-            ModelObject int_object = DataModel.GetModelObject(id);
+            ModelObject model = DataModel.GetModelObject(id);
 
-            Guid nextId = int_object.GetNextRelationshipId();
+            Guid nextId = model.GetNextRelationshipId();
             string next = Convert.ToBase64String(nextId.ToByteArray());
 
             // Guid.Empty from the model comes back as an empty string, which XPath treats as
@@ -558,8 +558,7 @@ namespace Elnerex.Wildcat.AceClient.Transformations.Context
             Guid id = new Guid(Convert.FromBase64String(GuidFromId(base64Guid)));
             // The extract is keyed by path and local name, e.g. "Props" and "Color" give
             // "Props/Color".
-            string res = DataModel.GetModelObject(id).GetExtract(path + "/" + localName);
-            return res;
+            return DataModel.GetModelObject(id).GetExtract(path + "/" + localName);
         }
 
         /// <summary>
@@ -572,9 +571,7 @@ namespace Elnerex.Wildcat.AceClient.Transformations.Context
         public String GetSkippableAttributes(String base64Guid, String path)
         {
             Guid id = new Guid(Convert.FromBase64String(GuidFromId(base64Guid)));
-            string res = DataModel.GetModelObject(id).GetSkippableAttributes(path);
-
-            return res;
+            return DataModel.GetModelObject(id).GetSkippableAttributes(path);
         }
 
         public String GetMissingUniqueIndexAttributeValue(String base64Guid, String path, XPathNodeIterator iterator)

@@ -47,17 +47,17 @@ namespace Elnerex.Wildcat.AceClient.Transformations.Context
 
         internal static string BaseStylesheetResourceId
         {
-            get { return "" + TransformationsPrefix + BaseStylesheetName; }
+            get { return TransformationsPrefix + BaseStylesheetName; }
         }
 
         internal static string InboundBaseStylesheetResourceId
         {
-            get { return "" + TransformationsPrefix + InboundBaseStylesheetName; }
+            get { return TransformationsPrefix + InboundBaseStylesheetName; }
         }
 
         internal static string OutboundBaseStylesheetResourceId
         {
-            get { return "" + TransformationsPrefix + OutboundBaseStylesheetName; }
+            get { return TransformationsPrefix + OutboundBaseStylesheetName; }
         }
 
 
