@@ -44,20 +44,20 @@ namespace Elnerex.Wildcat.AceClient.Transactions
         public static string GetStackTrace(this Exception e)
         {
             var exception = e;
-            var messageList = new Stack<string>();
+            var stackTraces = new Stack<string>();
 
             while (exception != null)
             {
                 // StackTrace is null for an exception that was never thrown; Append treats null as
                 // nothing, which leaves only the separator lines.
-                messageList.Push(exception.StackTrace);
+                stackTraces.Push(exception.StackTrace);
                 exception = exception.InnerException;
             }
 
             var builder = new StringBuilder();
-            foreach (string message in messageList)
+            foreach (string stackTrace in stackTraces)
             {
-                builder.Append(message).AppendLine().AppendLine();
+                builder.Append(stackTrace).AppendLine().AppendLine();
             }
 
             return builder.ToString();

@@ -233,16 +233,16 @@ namespace Elnerex.Wildcat.AceClient.Transactions
                         injectedStreamContent = reader.ReadToEnd();
                     }
 
-                    var healthyReader = default(string);
+                    var plainStreamContent = default(string);
                     using (var reader = new StreamReader(outStream))
                     {
                         // The first reader has already consumed the stream, so it is rewound
                         // before the plain content is read a second time.
                         outStream.Seek(0, SeekOrigin.Begin);
-                        healthyReader = reader.ReadToEnd();
+                        plainStreamContent = reader.ReadToEnd();
                     }
 
-                    var pendingDelta = new PendingDelta(documentGuid, healthyReader, transactionId);
+                    var pendingDelta = new PendingDelta(documentGuid, plainStreamContent, transactionId);
                     // Unlike the untransformed path, this add is not under the lock. A transaction
                     // id that is already queued makes KeyedCollection throw here.
                     _pendingDeltas.Add(pendingDelta);
@@ -606,7 +606,7 @@ namespace Elnerex.Wildcat.AceClient.Transactions
         private static void LogDebugDelta(string xml, bool isSending, bool isDenali)
         {
             string content;
-            var formattedXml = false;
+            var wrappedInRoot = false;
 
             // NUL characters would make XElement.Parse fail.
             xml = xml.Replace('\0', ' ');
@@ -618,7 +618,7 @@ namespace Elnerex.Wildcat.AceClient.Transactions
                 if (xml.StartsWith("<m:Set"))
                 {
                     xml = "<root>" + xml + "</root>";
-                    formattedXml = true;
+                    wrappedInRoot = true;
                 }
 
                 content = XElement.Parse(xml).ToString();
@@ -628,10 +628,10 @@ namespace Elnerex.Wildcat.AceClient.Transactions
                 //  There are known failure cases, at least one is due to multiple root nodes.  
                 //  XElement.Parse will fail as well.
                 content = xml;
-                formattedXml = false;
+                wrappedInRoot = false;
             }
 
-            if (formattedXml)
+            if (wrappedInRoot)
             {
                 // Strips the wrapper. For example, "<root>\r\n  <m:Set/>\r\n</root>" becomes
                 // "<m:Set/>" after the trim. This works only while the printed root has no
@@ -640,8 +640,8 @@ namespace Elnerex.Wildcat.AceClient.Transactions
                 content = content.Trim(" \r\n".ToCharArray());
             }
 
-            var isDenaliMessage = isDenali ? "(Denali)" : "(X5)";
-            var message = DateTime.Now.ToLongTimeString() + " " + isDenaliMessage + "\r\n" + content + "\r\n\r\n";
+            var formatLabel = isDenali ? "(Denali)" : "(X5)";
+            var message = DateTime.Now.ToLongTimeString() + " " + formatLabel + "\r\n" + content + "\r\n\r\n";
 
             DebugInfoManager.LogDebugInfo(message, isSending ? DebugInfoType.Upload : DebugInfoType.Download);
         }

@@ -160,12 +160,12 @@ namespace Elnerex.Wildcat.AceClient.Transformations
         internal ModelObject NewModelObject(Guid id, Guid parentId,
             string documentId, XmlQualifiedName containingProperty, XmlQualifiedName type)
         {
-            ModelObject modelObject = null;
+            ModelObject parent = null;
             if (parentId != Guid.Empty)
             {
                 // A parent id that is not in the cache throws, so parents must be bound before
                 // their children.
-                modelObject = _modelObjects[parentId];
+                parent = _modelObjects[parentId];
             }
             if(_modelObjects.ContainsKey(id))
             {
@@ -175,27 +175,27 @@ namespace Elnerex.Wildcat.AceClient.Transformations
             }
 
             // actually make the inbound type
-            ModelObject newValue;
+            ModelObject newObject;
             // Link types become ModelLink only when they have a parent. A parentless link is built
             // as a plain object.
-            if (modelObject != null && _schemaCache.IsLink(type))
+            if (parent != null && _schemaCache.IsLink(type))
             {
-                newValue = new ModelLink(id, modelObject, documentId, Guid.Empty, -1,
+                newObject = new ModelLink(id, parent, documentId, Guid.Empty, -1,
                     type.Name.Equals("DocumentLink"), type, _schemaCache);
             }
             else
             {
-                newValue = new ModelObject(id, modelObject, documentId, type, _schemaCache);
+                newObject = new ModelObject(id, parent, documentId, type, _schemaCache);
             }
 
             // add the type to its parent
-            if (modelObject != null)
+            if (parent != null)
             {
-                modelObject.AddModelObject(newValue, containingProperty);
+                parent.AddModelObject(newObject, containingProperty);
             }
 
-            _modelObjects.Add(id, newValue);
-            return newValue;
+            _modelObjects.Add(id, newObject);
+            return newObject;
         }
 
         internal virtual void RemoveModelObject(Guid id)

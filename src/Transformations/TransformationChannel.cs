@@ -36,10 +36,10 @@ namespace Elnerex.Wildcat.AceClient.Transformations
         }
         internal int ModelVersion { get { return _dataModel.Version; } }
 	 
-		internal static void InitializeTransformation(ref XslCompiledTransform transformation, string xsltPath)
+		internal static void InitializeTransformation(ref XslCompiledTransform transformation, string resourceName)
 		{
 			System.Reflection.Assembly assembly = System.Reflection.Assembly.GetCallingAssembly();
-			Stream stream = assembly.GetManifestResourceStream(xsltPath);
+			Stream stream = assembly.GetManifestResourceStream(resourceName);
 
 			transformation = new XslCompiledTransform(true);
 

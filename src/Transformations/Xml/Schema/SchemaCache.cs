@@ -454,14 +454,14 @@ namespace Elnerex.Wildcat.AceClient.Transformations.Xml.Schema
                     // enumeration order of GlobalTypes decides which that is.
                     foreach (object gt in _schemaSet.GlobalTypes.Values)
                     {
-                        XmlSchemaComplexType parentComplexType = gt as XmlSchemaComplexType;
+                        XmlSchemaComplexType derivedComplexType = gt as XmlSchemaComplexType;
 
-                        if (parentComplexType != null && 
-                            SchemaTypeInfo.IsDerivedFrom(parentComplexType, schemaType))
+                        if (derivedComplexType != null && 
+                            SchemaTypeInfo.IsDerivedFrom(derivedComplexType, schemaType))
                         {
-                            foreach (XmlQualifiedName name in parentComplexType.AttributeUses.Names)
+                            foreach (XmlQualifiedName name in derivedComplexType.AttributeUses.Names)
                             {
-                                XmlSchemaAttribute attributeType = parentComplexType.AttributeUses[name] as XmlSchemaAttribute;
+                                XmlSchemaAttribute attributeType = derivedComplexType.AttributeUses[name] as XmlSchemaAttribute;
                                 if (attributeType != null)
                                 {
                                     SchemaTypeInfo attributeTypeInfo = new SchemaTypeInfo(attributeType);
