@@ -419,8 +419,7 @@ namespace Elnerex.Wildcat.AceClient.Xmpp.Core
 		/// </summary>
 		public bool CheckActiveConnection(bool assertIfFail = true)
 		{
-			bool connected = ((XmppClient != null) && XmppClient.StreamActive && Connected);
-			return connected;
+			return ((XmppClient != null) && XmppClient.StreamActive && Connected);
 		}
 
 		#endregion

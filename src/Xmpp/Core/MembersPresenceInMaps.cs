@@ -87,7 +87,7 @@ namespace Elnerex.Wildcat.AceClient.Xmpp.Core
 
             var jidString = mapPresenceData.Jid.ToString();
             // The full JID leaves _allMembers only when no other map still lists it.
-            if (!_mapPresence.AsEnumerable().Any(pair => pair.Value.Any(item => item.Jid.ToString() == jidString)))
+            if (!_mapPresence.Any(pair => pair.Value.Any(item => item.Jid.ToString() == jidString)))
             {
                 _allMembers.Remove(jidString);
                 // The user part may still be present through another resource, so the name entry
@@ -201,7 +201,7 @@ namespace Elnerex.Wildcat.AceClient.Xmpp.Core
         public Dictionary<string, MapPresenceData> GetLocalPresence()
         {
             var result = new Dictionary<string, MapPresenceData>();
-            foreach (var pair in _mapPresence.AsEnumerable())
+            foreach (var pair in _mapPresence)
             {
                 var mapGuid = pair.Key;
                 var mapPresenceData = GetLocalPresence(mapGuid);
@@ -270,8 +270,8 @@ namespace Elnerex.Wildcat.AceClient.Xmpp.Core
 
             if (correct)
             {
-                var uniqueMembersGuids = allJids.AsEnumerable().Select(item => item.User).Distinct();
-                var uniqueMembersGuidsSet = new HashSet<string>(_uniqueMembers.Keys.AsEnumerable());
+                var uniqueMembersGuids = allJids.Select(item => item.User).Distinct();
+                var uniqueMembersGuidsSet = new HashSet<string>(_uniqueMembers.Keys);
                 correct = uniqueMembersGuidsSet.SetEquals(uniqueMembersGuids);
             }
         }

@@ -123,19 +123,19 @@ namespace Elnerex.Wildcat.AceClient.Xmpp.Core
 
 		private static void ProcesNotificationElements(IEnumerable<XElement> itemElements, Action<XElement, string> processNotificationElement)
 		{
-			foreach (XElement ele in itemElements)
+			foreach (XElement itemElement in itemElements)
 			{
-				foreach (XElement ee in ele.Elements().FilterByLocalName("entry"))
+				foreach (XElement entry in itemElement.Elements().FilterByLocalName("entry"))
 				{
 					// Only CDATA entries are parsed, and only the first one per item is used. A
 					// parse error reaches ProcessEventElement's catch and drops the rest of that
 					// items element.
-					if (ee.FirstNode is XCData)
+					if (entry.FirstNode is XCData)
 					{
-						XElement notificationXml = XElement.Parse(ee.Value);
+						XElement notificationXml = XElement.Parse(entry.Value);
 						if (notificationXml != null)
 						{
-							string user = new Jid(ee.GetAttribute("from")).User;
+							string user = new Jid(entry.GetAttribute("from")).User;
 							processNotificationElement(notificationXml, user);
 							break;
 						}

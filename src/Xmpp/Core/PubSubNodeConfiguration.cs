@@ -42,27 +42,27 @@ namespace Elnerex.Wildcat.AceClient.Xmpp.Core
 			// Account nodes deliver payloads in events, don't persist items and let anyone
 			// publish. Map nodes persist items, send events without payloads and accept publishes
 			// only from subscribers.
-			AddNode("type", FieldType.TextSingle, isAccountNode ? "http://jabber.org/protocol/xhtml-im" : "http://schemas.elnerex.com/Denali/Model/2005");
-			AddNode("title", FieldType.TextSingle, isAccountNode ? "Application Messages and Events" : "ACE Session");
-			AddNode("deliver_payloads", FieldType.Boolean, isAccountNode ? "1" : "0");
-			AddNode("max_payload_size", FieldType.TextSingle, "-1");
-			AddNode("persist_items", FieldType.Boolean, isAccountNode ? "0" : "1");
-			AddNode("max_items", FieldType.TextSingle, "-1");
-			AddNode("access_model", FieldType.ListSingle, "roster");
+			AddField("type", FieldType.TextSingle, isAccountNode ? "http://jabber.org/protocol/xhtml-im" : "http://schemas.elnerex.com/Denali/Model/2005");
+			AddField("title", FieldType.TextSingle, isAccountNode ? "Application Messages and Events" : "ACE Session");
+			AddField("deliver_payloads", FieldType.Boolean, isAccountNode ? "1" : "0");
+			AddField("max_payload_size", FieldType.TextSingle, "-1");
+			AddField("persist_items", FieldType.Boolean, isAccountNode ? "0" : "1");
+			AddField("max_items", FieldType.TextSingle, "-1");
+			AddField("access_model", FieldType.ListSingle, "roster");
 			// Access is limited to roster members in the group named by the account id.
-			AddNode("roster_groups_allowed", FieldType.ListMulti, accountGuid);
-			AddNode("publish_model", FieldType.ListSingle, isAccountNode ? "open" : "subscribers");
-			AddNode("send_last_published_item", FieldType.ListSingle, "never");
-			AddNode("send_item_subscribe", FieldType.Boolean, "0");
-			AddNode("notify_sub", FieldType.Boolean, "1");
-			AddNode("notify_delete", FieldType.Boolean, "1");
-			AddNode("notify_retract", FieldType.Boolean, "0");
-			AddNode("itemreply", FieldType.ListSingle, "publisher");
+			AddField("roster_groups_allowed", FieldType.ListMulti, accountGuid);
+			AddField("publish_model", FieldType.ListSingle, isAccountNode ? "open" : "subscribers");
+			AddField("send_last_published_item", FieldType.ListSingle, "never");
+			AddField("send_item_subscribe", FieldType.Boolean, "0");
+			AddField("notify_sub", FieldType.Boolean, "1");
+			AddField("notify_delete", FieldType.Boolean, "1");
+			AddField("notify_retract", FieldType.Boolean, "0");
+			AddField("itemreply", FieldType.ListSingle, "publisher");
 			_newNodeConfiguration.Add(_configurationForm);
 			return _newNodeConfiguration;
 		}
 
-		private void AddNode(string var, FieldType type, string fieldValue)
+		private void AddField(string var, FieldType type, string fieldValue)
 		{
 			// Field names take the "pubsub#" prefix, e.g. "title" becomes "pubsub#title".
 			Field field = new Field(string.Format("pubsub#{0}", var), string.Empty, type);

@@ -91,10 +91,10 @@ namespace Elnerex.Wildcat.AceClient.Xmpp.Core
             var body = new Body();
             var ns = body.Name.Namespace;
             var ol = new XmppXElement(ns + "ol", new XAttribute("class", "maps"));
-            foreach (var openedMaps in _membersPresenceInMaps.GetLocalPresence())
+            foreach (var openedMap in _membersPresenceInMaps.GetLocalPresence())
             {
-                var li = new XmppXElement(ns + "li", new XAttribute("id", openedMaps.Key));
-                if (openedMaps.Value.ReadOnly)
+                var li = new XmppXElement(ns + "li", new XAttribute("id", openedMap.Key));
+                if (openedMap.Value.ReadOnly)
                 {
                     li.SetAttribute("class", "read");
                 }

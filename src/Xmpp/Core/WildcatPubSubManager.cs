@@ -270,9 +270,9 @@ namespace Elnerex.Wildcat.AceClient.Xmpp.Core
 		{
 			// An Items element with no item children asks for the node's whole item list.
 			var items = new Items { Node = mapGuid };
-			var pubsub = new PubSubIq { From = ClientJid, To = PubSubServiceJid, Type = IqType.Get };
-			pubsub.PubSub.Add(items);
-            XmppClient.IqFilter.SendIq(pubsub, OnGetAllItemsList, mapGuid);
+			var pubSubIq = new PubSubIq { From = ClientJid, To = PubSubServiceJid, Type = IqType.Get };
+			pubSubIq.PubSub.Add(items);
+            XmppClient.IqFilter.SendIq(pubSubIq, OnGetAllItemsList, mapGuid);
 		}
 
 		public void OnDocumentSaved(string mapGuid, List<string> deltaIdsSaved)
@@ -442,15 +442,14 @@ namespace Elnerex.Wildcat.AceClient.Xmpp.Core
         {
             if (e.Iq.Type == IqType.Result)
             {
-                // pubsub holds the items element of the reply, not the pubsub element.
-                var pubsub = e.Iq.Descendants().FilterByLocalName("items").First();
-                string mapGuid = pubsub.GetAttribute("node");
+                var itemsElement = e.Iq.Descendants().FilterByLocalName("items").First();
+                string mapGuid = itemsElement.GetAttribute("node");
                 if (string.IsNullOrEmpty(mapGuid))
                 {
                     return;
                 }
 
-                foreach (var item in pubsub.Elements().FilterByLocalName("item"))
+                foreach (var item in itemsElement.Elements().FilterByLocalName("item"))
                 {
                     var deltaId = item.GetAttribute("id");
                     if (string.IsNullOrEmpty(deltaId))
@@ -464,10 +463,10 @@ namespace Elnerex.Wildcat.AceClient.Xmpp.Core
                         continue;
                     }
 
-                    var id = deltaExtension.GetAttribute("id");
+                    var transactionId = deltaExtension.GetAttribute("id");
                     var deltaSender = deltaExtension.GetAttribute("from");
-                    var data = deltaExtension.Value;
-                    if (string.IsNullOrEmpty(data))
+                    var delta = deltaExtension.Value;
+                    if (string.IsNullOrEmpty(delta))
                     {
                         continue;
                     }
@@ -482,7 +481,7 @@ namespace Elnerex.Wildcat.AceClient.Xmpp.Core
                         var senderJid = new Jid(deltaSender);
                         // The last argument tells the player whether this client published the
                         // delta.
-                        PlayTransactionDelegate(mapGuid, data, id, senderJid.User, senderJid.Equals(ClientJid));
+                        PlayTransactionDelegate(mapGuid, delta, transactionId, senderJid.User, senderJid.Equals(ClientJid));
                     }
 
 
@@ -510,10 +509,10 @@ namespace Elnerex.Wildcat.AceClient.Xmpp.Core
 		{
 		    if (e.Iq.Type == IqType.Result)
 			{
-                var pubsub = e.Iq.Descendants().FilterByLocalName("items").First();
-                var mapGuid = pubsub.GetAttribute("node");
+                var itemsElement = e.Iq.Descendants().FilterByLocalName("items").First();
+                var mapGuid = itemsElement.GetAttribute("node");
 
-                var ids = pubsub.Elements().FilterByLocalName("item").Select(item => item.GetAttribute("id")).ToList();
+                var ids = itemsElement.Elements().FilterByLocalName("item").Select(item => item.GetAttribute("id")).ToList();
 
                 // Repeats within the server list are logged and collapsed first. Ids already
                 // recorded for the map are then removed.
@@ -538,12 +537,12 @@ namespace Elnerex.Wildcat.AceClient.Xmpp.Core
 
         private void ProcessAllItemsResults(string mapGuid, List<string> ids)
         {
-            List<string> itemsMap;
+            List<string> delayedIds;
             // Merges ids queued while loading, skipping any already in the list. Removing the
             // entry ends loading, so later events fetch directly.
-            if (_delayedItemsMap.TryGetValue(mapGuid, out itemsMap))
+            if (_delayedItemsMap.TryGetValue(mapGuid, out delayedIds))
             {
-                foreach (var id in itemsMap.Where(id => !ids.Contains(id)))
+                foreach (var id in delayedIds.Where(id => !ids.Contains(id)))
                 {
                     ids.Add(id);
                 }
@@ -595,12 +594,12 @@ namespace Elnerex.Wildcat.AceClient.Xmpp.Core
                 return;
             }
 
-            List<string> itemsMap;
+            List<string> delayedIds;
             // While the map is loading, ids wait for ProcessAllItemsResults. Otherwise they are
             // fetched at once.
-            if (_delayedItemsMap.TryGetValue(mapGuid, out itemsMap))
+            if (_delayedItemsMap.TryGetValue(mapGuid, out delayedIds))
             {
-                itemsMap.AddRange(ids);
+                delayedIds.AddRange(ids);
             }
             else
             {
@@ -626,20 +625,20 @@ namespace Elnerex.Wildcat.AceClient.Xmpp.Core
 			return _pubSubManager.RetractItemsStanza(PubSubServiceJid, mapGuid, itemsToRetract.ToArray());
 		}
 
-		private static Item CreateSaveMapItem(string mapGuid, IEnumerable<string> savedDeltas)
+		private static Item CreateSaveMapItem(string mapGuid, IEnumerable<string> savedDeltaIds)
 		{
-			var deltaElem = new XmppXElement("deltas");
-			foreach (var delta in savedDeltas)
+			var deltasElem = new XmppXElement("deltas");
+			foreach (var deltaId in savedDeltaIds)
 			{
-				var deltaId = new XmppXElement("delta");
-				deltaId.SetAttribute("id", delta);
-				deltaElem.Add(deltaId);
+				var deltaElem = new XmppXElement("delta");
+				deltaElem.SetAttribute("id", deltaId);
+				deltasElem.Add(deltaElem);
 			}
 
 			var notificationElem = new XmppXElement("notification");
 			notificationElem.SetAttribute("id", mapGuid);
 			notificationElem.SetAttribute("type", "fileSaved");
-			notificationElem.Add(deltaElem);
+			notificationElem.Add(deltasElem);
 
 			// The notification XML is carried as CDATA text inside entry, not as child elements.
 			var xContent = new XmppXElement("http://jabber.org/protocol/pubsub", "entry");
