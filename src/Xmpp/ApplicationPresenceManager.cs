@@ -82,14 +82,14 @@ namespace Elnerex.Wildcat.AceClient.Xmpp
             
             if ((mapGuid != null) && (userName != null) && (displayName != null))
             {
-                List<mapMemberInformation> mapMemberInformation = new List<mapMemberInformation>();
+                List<mapMemberInformation> members = new List<mapMemberInformation>();
                 
                 // Fetch user information from the active users dictionary
                 if (_activeUsersDictionary.ContainsKey(mapGuid))
                 {
-                    mapMemberInformation = _activeUsersDictionary[mapGuid];
+                    members = _activeUsersDictionary[mapGuid];
 
-                    foreach (mapMemberInformation userInformation in mapMemberInformation)
+                    foreach (mapMemberInformation userInformation in members)
                     {
                         if (userInformation.UserName == userName)
                         {
@@ -103,15 +103,15 @@ namespace Elnerex.Wildcat.AceClient.Xmpp
                         // The map is toggled before the member is added; adding the same map twice
                         // in one update cancels it out of the changed list.
                         AddOrRemoveChangedMap( mapGuid );
-                        mapMemberInformation.Add(new mapMemberInformation(userName, displayName, isReadOnly));
-                        _activeUsersDictionary[mapGuid] = mapMemberInformation;
+                        members.Add(new mapMemberInformation(userName, displayName, isReadOnly));
+                        _activeUsersDictionary[mapGuid] = members;
                     }
                 }
                 else
                 {
                     AddOrRemoveChangedMap( mapGuid );
-                    mapMemberInformation.Add(new mapMemberInformation(userName, displayName, isReadOnly));
-                    _activeUsersDictionary.Add(mapGuid, mapMemberInformation);
+                    members.Add(new mapMemberInformation(userName, displayName, isReadOnly));
+                    _activeUsersDictionary.Add(mapGuid, members);
                 }
             }
         }
@@ -127,13 +127,13 @@ namespace Elnerex.Wildcat.AceClient.Xmpp
                 // Try to fetch map information from the active users dictionary
                 if (_activeUsersDictionary.ContainsKey(mapGuid))
                 {
-                    List<mapMemberInformation> mapMemberInformation = _activeUsersDictionary[mapGuid];
+                    List<mapMemberInformation> members = _activeUsersDictionary[mapGuid];
 
-                    foreach (mapMemberInformation userInformation in mapMemberInformation)
+                    foreach (mapMemberInformation userInformation in members)
                     {
                         if (userInformation.UserName == userName)
                         {
-                            mapMemberInformation.Remove(userInformation);
+                            members.Remove(userInformation);
                             break;
                         }
                     }
@@ -316,27 +316,27 @@ namespace Elnerex.Wildcat.AceClient.Xmpp
         private List<mapMemberInformation> RemoveDuplicateUsers(List<mapMemberInformation> members)
         {
             Dictionary<string, bool> memberCache = new Dictionary<string, bool>();
-            List<mapMemberInformation> mems = new List<mapMemberInformation>();
+            List<mapMemberInformation> uniqueMembers = new List<mapMemberInformation>();
 
             foreach (mapMemberInformation memInformation in members)
             {
                 Jid memberJid = new Jid(memInformation.UserName);
-                string tempKey = string.Empty;
+                string userKey = string.Empty;
                 if (memberJid.User != null)
                 {
-                    tempKey = memberJid.User;
+                    userKey = memberJid.User;
                 }
                 else
                 {
-                    tempKey = memberJid.ToString();
+                    userKey = memberJid.ToString();
                 }
-                if (!memberCache.ContainsKey(tempKey))
+                if (!memberCache.ContainsKey(userKey))
                 {
-                    mems.Add(memInformation);
-                    memberCache.Add(tempKey, true);
+                    uniqueMembers.Add(memInformation);
+                    memberCache.Add(userKey, true);
                 }
             }
-            return mems;
+            return uniqueMembers;
         }
 
         /// <summary>
@@ -351,15 +351,15 @@ namespace Elnerex.Wildcat.AceClient.Xmpp
                 for (int x = 0; x < _activeUsersDictionary.Count; x++)
                 {
                     List<mapMemberInformation> members = new List<mapMemberInformation>();
-                    string tempKey = _activeUsersDictionary.Keys.ElementAt(x);
-                    members = _activeUsersDictionary[tempKey];
+                    string mapGuid = _activeUsersDictionary.Keys.ElementAt(x);
+                    members = _activeUsersDictionary[mapGuid];
                     if (members != null)
                     {
                         foreach (mapMemberInformation memInformation in members)
                         {
                             if (memInformation.UserName == userName)
                             {
-                                _presenceChangedInMaps.Add(tempKey);
+                                _presenceChangedInMaps.Add(mapGuid);
                                 // The break right after Remove is needed, because continuing the
                                 // foreach over a modified list would throw.
                                 members.Remove(memInformation);

@@ -48,7 +48,7 @@ namespace Elnerex.Wildcat.AceClient.Xmpp
         {
             if (ClientLogManager.LogWriter != null)
             {
-                ((ILoggingHost)ClientLogManager.LogWriter).Log(logLevel, entryType, () => LogFormatter.LogWithDescription(logLevel, entry, entryType, description));
+                ClientLogManager.LogWriter.Log(logLevel, entryType, () => LogFormatter.LogWithDescription(logLevel, entry, entryType, description));
             }
         }
 
@@ -56,7 +56,7 @@ namespace Elnerex.Wildcat.AceClient.Xmpp
         {
             if (ClientLogManager.LogWriter != null)
             {
-                ((ILoggingHost)ClientLogManager.LogWriter).Log(logLevel, entryType, () => LogFormatter.LogWithType(logLevel, entry, entryType));
+                ClientLogManager.LogWriter.Log(logLevel, entryType, () => LogFormatter.LogWithType(logLevel, entry, entryType));
             }
         }
 

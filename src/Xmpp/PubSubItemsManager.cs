@@ -158,10 +158,9 @@ namespace Elnerex.Wildcat.AceClient.Xmpp
             if (_pubSubitemsCache.ContainsKey(mapGuid))
             {
                 itemsToRetract = _pubSubitemsCache[mapGuid];                
-                List<string> items = _pubSubitemsCache[mapGuid];
                 if (pubSubItems != null)
                 {
-                    foreach (string item in items)
+                    foreach (string item in itemsToRetract)
                     {
                         pubSubItems.Remove(item);
                     }

@@ -12,9 +12,9 @@ namespace Elnerex.Wildcat.AceClient.Xmpp
         /// </summary>
         public static string GetAttribute(this XElement xElement, XName name)
         {
-            XAttribute xml = xElement.Attribute(name);
+            XAttribute attribute = xElement.Attribute(name);
 
-            return xml == null ? string.Empty : xml.Value;
+            return attribute == null ? string.Empty : attribute.Value;
         }
 
         /// <summary>

@@ -147,27 +147,26 @@ namespace Elnerex.Wildcat.AceClient.Xmpp.Services
                     _notificationHost.OnTaskActivityMessage(projectId, taskId, activityType, issuingUserId);
                     break;
                 case "UserActivity":
-                    var actorId = notificationXml.GetAttribute("actor_id");
-                    var activityType2 = notificationXml.GetAttribute("activity_type");
+                    var userActivityType = notificationXml.GetAttribute("activity_type");
                     var data = string.Empty;
-                    if (activityType2 == "RemoveCohuman")
+                    if (userActivityType == "RemoveCohuman")
                     {
                         data = notificationXml.GetAttribute("removed_connection");
                     }
-                    else if (activityType2 == "AddCohuman")
+                    else if (userActivityType == "AddCohuman")
                     {
                         data = notificationXml.GetAttribute("new_connections");
                     }
-                    else if (activityType2 == "Invite")
+                    else if (userActivityType == "Invite")
                     {
                         data = notificationXml.GetAttribute("invitees");
                     }
-                    _notificationHost.OnUserActivityMessage(data, activityType2, issuingUserId);
+                    _notificationHost.OnUserActivityMessage(data, userActivityType, issuingUserId);
                     break;
                 case "ProjectActivity":
-                    var activityType3 = notificationXml.GetAttribute("activity_type");
-                    var projectId3 = notificationXml.GetAttribute("project_id");
-                    _notificationHost.OnProjectActivityMessage(projectId3, activityType3, issuingUserId);
+                    var projectActivityType = notificationXml.GetAttribute("activity_type");
+                    var activityProjectId = notificationXml.GetAttribute("project_id");
+                    _notificationHost.OnProjectActivityMessage(activityProjectId, projectActivityType, issuingUserId);
                     break;
                 default:
                     return;
@@ -204,7 +203,7 @@ namespace Elnerex.Wildcat.AceClient.Xmpp.Services
         /// always told, even with an empty list, but the host is told only when at least one delta
         /// id exists.
         /// </summary>
-        private void ProcessDocumentSavedEvent(string mapGuid, XElement deltas, string issuingUserId)
+        private void ProcessDocumentSavedEvent(string mapGuid, XElement notificationXml, string issuingUserId)
         {
             if (string.IsNullOrEmpty(mapGuid))
             {
@@ -212,7 +211,7 @@ namespace Elnerex.Wildcat.AceClient.Xmpp.Services
             }
 
             var deltaIds = new List<string>();
-            foreach (var item in deltas.Elements().FilterByLocalName("deltas").Elements().FilterByLocalName("delta"))
+            foreach (var item in notificationXml.Elements().FilterByLocalName("deltas").Elements().FilterByLocalName("delta"))
             {
                 var deltaId = item.GetAttribute("id");
                 if (!string.IsNullOrEmpty(deltaId) && !deltaIds.Contains(deltaId))
@@ -290,10 +289,10 @@ namespace Elnerex.Wildcat.AceClient.Xmpp.Services
             _notificationHost.OnVersionChanged(versionGuid, mapGuid, issuingUserId);
         }
 
-        private void ProcessFileVersionDeleted(string fileId, XElement notificationXml, string issuingUserId)
+        private void ProcessFileVersionDeleted(string mapGuid, XElement notificationXml, string issuingUserId)
         {
             var versionGuid = notificationXml.GetAttribute("version");
-            _notificationHost.OnVersionDeleted(versionGuid, fileId, issuingUserId);
+            _notificationHost.OnVersionDeleted(versionGuid, mapGuid, issuingUserId);
         }
 
         private void ProcessAclChangedEvent(string itemId, XElement notificationXml, string issuingUserId)
@@ -324,9 +323,9 @@ namespace Elnerex.Wildcat.AceClient.Xmpp.Services
 
         private void ProcessPendingUserRemovedEvent(string accountId, XElement notificationXml, string issuingUserId)
         {
-            var userGuid = notificationXml.GetAttribute("email");
+            var email = notificationXml.GetAttribute("email");
 
-            _notificationHost.OnPendingUserRemoved(accountId, userGuid, issuingUserId);
+            _notificationHost.OnPendingUserRemoved(accountId, email, issuingUserId);
         }
 
 
@@ -381,9 +380,7 @@ namespace Elnerex.Wildcat.AceClient.Xmpp.Services
 
         private static string GetPathAtribute(XElement notificationXml, string attributeName = "parentPath")
         {
-            var path = notificationXml.GetAttribute(attributeName);
-
-            return path;
+            return notificationXml.GetAttribute(attributeName);
         }
 
         /// <summary>
