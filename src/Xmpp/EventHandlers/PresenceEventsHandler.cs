@@ -43,7 +43,6 @@ namespace Elnerex.Wildcat.AceClient.Xmpp.EventHandlers
             string userName = e.Presence.GetAttribute(PRESENCE_USER_NAME_ATTRIBUTE);
             if (userName != null)
             {
-                Jid userNameJid = new Jid(userName);
                 // The user's old entries are cleared first, so the list items below replace what
                 // the user had rather than adding to it.
                 _wildcatClient.ApplicationPresenceManager.ClearOldPresence(userName);

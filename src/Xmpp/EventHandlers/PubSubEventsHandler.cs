@@ -90,7 +90,7 @@ namespace Elnerex.Wildcat.AceClient.Xmpp.EventHandlers
         private const string PUBSUB_SUBID_ATTRIBUTE = "subid";
         private const string PUBSUB_SUBSCRIPTION_NODE = "subscription";
         private const string PUBSUB_TO_ATTRIBUTE = "to";
-        private const string PUBSUB_RETRACT_ATTRIBUTE = "retract";
+        private const string PUBSUB_RETRACT_NODE = "retract";
         /// <summary>
         /// Value of the "class" attribute on a presence list entry for a document opened read-only.
         /// </summary>
@@ -112,7 +112,7 @@ namespace Elnerex.Wildcat.AceClient.Xmpp.EventHandlers
         /// under a "deltas" element.
         /// </summary>
         private const string NOTIFICATION_DELTAS = "deltas";
-        private const string NOTIFICATION_DELTA_ATTRIBUTE = "delta";
+        private const string NOTIFICATION_DELTA = "delta";
 
         private const string NOTIFICATION = "notification";
         private const string NOTIFICATION_ATTRIBUTE_TYPE = "type";
@@ -222,7 +222,6 @@ namespace Elnerex.Wildcat.AceClient.Xmpp.EventHandlers
                                                 if (subChildElement != null && subChildElement.Name.LocalName == NOTIFICATION_ENTRY)
                                                 {
                                                     string itemGuid = string.Empty;
-                                                    string eventType = string.Empty;
                                                     EventNotificationType eventTypeEnum = EventNotificationType.EventNotificationTypeUnknown;
                                                     // The entry text is itself XML, so it is parsed a
                                                     // second time. Malformed text makes Parse throw, and
@@ -333,10 +332,10 @@ namespace Elnerex.Wildcat.AceClient.Xmpp.EventHandlers
                                                 // Event items carry only ids, so each payload is
                                                 // requested by id. OnGetPayload replays it when the
                                                 // reply comes.
-                                                PubSubIq iqResponse = new PubSubIq();
-                                                iqResponse.Type = IqType.get;
-                                                iqResponse.SetAttribute(PUBSUB_FROM_ATTRIBUTE, _wildCatClient.ClientJid);
-                                                iqResponse.SetAttribute(PUBSUB_TO_ATTRIBUTE, _wildCatClient.PubSubServiceJid);
+                                                PubSubIq pubSubIq = new PubSubIq();
+                                                pubSubIq.Type = IqType.get;
+                                                pubSubIq.SetAttribute(PUBSUB_FROM_ATTRIBUTE, _wildCatClient.ClientJid);
+                                                pubSubIq.SetAttribute(PUBSUB_TO_ATTRIBUTE, _wildCatClient.PubSubServiceJid);
 
                                                 Matrix.Xml.XmppXElement list = new Matrix.Xml.XmppXElement(PUBSUB_ITEMS_NODE);
                                                 list.SetAttribute(PUBSUB_NODE_ATTRIBUTE, mapGuid);
@@ -351,8 +350,8 @@ namespace Elnerex.Wildcat.AceClient.Xmpp.EventHandlers
                                                 Matrix.Xml.XmppXElement updateItem = new Matrix.Xml.XmppXElement(PUBSUB_ITEM_NODE);
                                                 updateItem.SetAttribute(PUBSUB_ID_ATTRIBUTE, deltaId);
                                                 list.Add(updateItem);
-                                                iqResponse.PubSub.Add(list);
-                                                _wildCatClient.XMPPClient.IqFilter.SendIq(iqResponse, OnGetPayload);
+                                                pubSubIq.PubSub.Add(list);
+                                                _wildCatClient.XMPPClient.IqFilter.SendIq(pubSubIq, OnGetPayload);
                                             }
                                         }
                                     }
@@ -371,7 +370,6 @@ namespace Elnerex.Wildcat.AceClient.Xmpp.EventHandlers
                                             if (subItem != null && subItem.Name.LocalName == NOTIFICATION_ENTRY)
                                             {
                                                 string itemGuid = string.Empty;
-                                                string eventType = string.Empty;
                                                 EventNotificationType eventTypeEnum = EventNotificationType.EventNotificationTypeUnknown;
                                                 XElement notificationXml = XElement.Parse(subItem.Value);
                                                 if (notificationXml != null)
@@ -483,25 +481,25 @@ namespace Elnerex.Wildcat.AceClient.Xmpp.EventHandlers
         /// leaves {c}, so there is no callback. A later save of {c} empties the list and fires
         /// OnDocumentSaved.
         /// </summary>
-        private void ProcessDocumentSavedEvent(string mapGuid, XElement deltas)
+        private void ProcessDocumentSavedEvent(string mapGuid, XElement notificationXml)
         {
-            List<string> destinationDocuments = new List<string>();
-            destinationDocuments.Clear();
+            List<string> savedDeltaIds = new List<string>();
+            savedDeltaIds.Clear();
 
             // Ids are collected only from "delta" children of a "deltas" element. Delta elements
             // without an id are skipped.
-            foreach (XElement element in deltas.Elements())
+            foreach (XElement element in notificationXml.Elements())
             {
                 if (element.Name.LocalName == NOTIFICATION_DELTAS)
                 {
                     foreach (XElement subElement in element.Elements())
                     {
-                        if (subElement != null && subElement.Name.LocalName == NOTIFICATION_DELTA_ATTRIBUTE)
+                        if (subElement != null && subElement.Name.LocalName == NOTIFICATION_DELTA)
                         {
                             string deltaId = subElement.Attribute(NOTIFICATION_ID) != null ? subElement.Attribute(NOTIFICATION_ID).Value : string.Empty;
                             if (deltaId != string.Empty)
                             {
-                                destinationDocuments.Add(deltaId);
+                                savedDeltaIds.Add(deltaId);
                             }
                         }
                     }
@@ -509,9 +507,9 @@ namespace Elnerex.Wildcat.AceClient.Xmpp.EventHandlers
             }
 
             // A notification without an id, or with no delta ids, changes nothing.
-            if (mapGuid != null && mapGuid != string.Empty && destinationDocuments.Count > 0)
+            if (mapGuid != null && mapGuid != string.Empty && savedDeltaIds.Count > 0)
             {
-                _wildCatClient.PubSubItemsManager.RemovePubSubItems(mapGuid, destinationDocuments);
+                _wildCatClient.PubSubItemsManager.RemovePubSubItems(mapGuid, savedDeltaIds);
 
                 if (_wildCatClient.NotificationHost != null && _wildCatClient.PubSubItemsManager.GetProcessedItems(mapGuid).Count == 0)
                 {
@@ -564,8 +562,7 @@ namespace Elnerex.Wildcat.AceClient.Xmpp.EventHandlers
                         if (name == NOTIFICATION_ATTRIBUTE_SYNC_VERSION)
                         {
                             int syncVersion = 0;
-                            string value = element.Value;
-                            if (int.TryParse(value, out syncVersion))
+                            if (int.TryParse(element.Value, out syncVersion))
                             {
                                 _wildCatClient.NotificationHost.OnItemVersionChanged(itemGuid, syncVersion);
                                 return;
@@ -747,7 +744,7 @@ namespace Elnerex.Wildcat.AceClient.Xmpp.EventHandlers
                                                 }
                                                 // Empty delta text, or a reply without a document
                                                 // id, is skipped without replay.
-                                                string deltaText = innerElement.Value.ToString();
+                                                string deltaText = innerElement.Value;
                                                 if (deltaText != string.Empty && mapGuid != string.Empty)
                                                 {
                                                     ClientLogManager.LogWriter.Log(Elnerex.IO.Log.LogLevel.Debug, "XMPP", () =>
@@ -790,7 +787,7 @@ namespace Elnerex.Wildcat.AceClient.Xmpp.EventHandlers
             {
                 ClientLogManager.LogWriter.Log(Elnerex.IO.Log.LogLevel.Error, "XMPP", () =>
                 {
-                    return Elnerex.IO.Log.LogFormatter.LogWithDescription(Elnerex.IO.Log.LogLevel.Error, string.Format("Unable to get delta"),
+                    return Elnerex.IO.Log.LogFormatter.LogWithDescription(Elnerex.IO.Log.LogLevel.Error, "Unable to get delta",
                                                                           "XMPP", "Pubsub Events Handler");
                 });
             }
@@ -810,8 +807,7 @@ namespace Elnerex.Wildcat.AceClient.Xmpp.EventHandlers
                 {
                     ClientLogManager.LogWriter.Log(Elnerex.IO.Log.LogLevel.Debug, "XMPP", () =>
                     {
-                        string strLog = string.Format("Received confirmation that delta was published with id: {0}", transactionId);
-                        return Elnerex.IO.Log.LogFormatter.LogWithDescription(Elnerex.IO.Log.LogLevel.Debug, strLog,
+                        return Elnerex.IO.Log.LogFormatter.LogWithDescription(Elnerex.IO.Log.LogLevel.Debug, string.Format("Received confirmation that delta was published with id: {0}", transactionId),
                                                                               "XMPP", "Pubsub Events Handler");
                     });
                     _wildCatClient.TransactionManager.OnTransactionPublished(id);
@@ -820,7 +816,7 @@ namespace Elnerex.Wildcat.AceClient.Xmpp.EventHandlers
                 {
                     ClientLogManager.LogWriter.Log(Elnerex.IO.Log.LogLevel.Error, "XMPP", () =>
                     {
-                        return Elnerex.IO.Log.LogFormatter.LogWithDescription(Elnerex.IO.Log.LogLevel.Error, string.Format("Error publishing delta"),
+                        return Elnerex.IO.Log.LogFormatter.LogWithDescription(Elnerex.IO.Log.LogLevel.Error, "Error publishing delta",
                                                                               "XMPP", "Pubsub Events Handler");
                     });
                     _wildCatClient.TransactionManager.OnTransactionPublishFailed(id, string.Empty, string.Empty);
@@ -874,18 +870,18 @@ namespace Elnerex.Wildcat.AceClient.Xmpp.EventHandlers
                         SendPresence(_wildCatClient.DisplayName);
                     }
 
-                    PubSubIq iqResponse = new PubSubIq();
-                    iqResponse.Type = IqType.get;
-                    iqResponse.SetAttribute(PUBSUB_FROM_ATTRIBUTE, _wildCatClient.ClientJid);
-                    iqResponse.SetAttribute(PUBSUB_TO_ATTRIBUTE, _wildCatClient.PubSubServiceJid);
+                    PubSubIq pubSubIq = new PubSubIq();
+                    pubSubIq.Type = IqType.get;
+                    pubSubIq.SetAttribute(PUBSUB_FROM_ATTRIBUTE, _wildCatClient.ClientJid);
+                    pubSubIq.SetAttribute(PUBSUB_TO_ATTRIBUTE, _wildCatClient.PubSubServiceJid);
 
                     Matrix.Xml.XmppXElement list = new Matrix.Xml.XmppXElement(PUBSUB_ITEMS_NODE);
                     list.SetAttribute(PUBSUB_NODE_ATTRIBUTE, mapGuid);
                     list.SetAttribute(PUBSUB_SUBID_ATTRIBUTE, subId);
-                    iqResponse.PubSub.Add(list);
+                    pubSubIq.PubSub.Add(list);
                     // Requests the whole item list. OnGetAllItemsList records the last item and
                     // then fetches every payload.
-                    _wildCatClient.XMPPClient.IqFilter.SendIq(iqResponse, OnGetAllItemsList);
+                    _wildCatClient.XMPPClient.IqFilter.SendIq(pubSubIq, OnGetAllItemsList);
                 }
             }
         }
@@ -982,7 +978,7 @@ namespace Elnerex.Wildcat.AceClient.Xmpp.EventHandlers
             {
                 ClientLogManager.LogWriter.Log(Elnerex.IO.Log.LogLevel.Error, "XMPP", () =>
                 {
-                    return Elnerex.IO.Log.LogFormatter.LogWithDescription(Elnerex.IO.Log.LogLevel.Error, string.Format("Error getting all items list"),
+                    return Elnerex.IO.Log.LogFormatter.LogWithDescription(Elnerex.IO.Log.LogLevel.Error, "Error getting all items list",
                                                                           "XMPP", "Pubsub Events Handler");
                 });
             }
@@ -993,10 +989,10 @@ namespace Elnerex.Wildcat.AceClient.Xmpp.EventHandlers
         /// </summary>
         private void GetPayloadForDeltaId(string mapGuid, string deltaId)
         {
-            PubSubIq iqResponse = new PubSubIq();
-            iqResponse.Type = IqType.get;
-            iqResponse.SetAttribute(PUBSUB_FROM_ATTRIBUTE, _wildCatClient.ClientJid);
-            iqResponse.SetAttribute(PUBSUB_TO_ATTRIBUTE, _wildCatClient.PubSubServiceJid);
+            PubSubIq pubSubIq = new PubSubIq();
+            pubSubIq.Type = IqType.get;
+            pubSubIq.SetAttribute(PUBSUB_FROM_ATTRIBUTE, _wildCatClient.ClientJid);
+            pubSubIq.SetAttribute(PUBSUB_TO_ATTRIBUTE, _wildCatClient.PubSubServiceJid);
 
             Matrix.Xml.XmppXElement list = new Matrix.Xml.XmppXElement(PUBSUB_ITEMS_NODE);
             list.SetAttribute(PUBSUB_NODE_ATTRIBUTE, mapGuid);
@@ -1009,8 +1005,8 @@ namespace Elnerex.Wildcat.AceClient.Xmpp.EventHandlers
             Matrix.Xml.XmppXElement item = new Matrix.Xml.XmppXElement(PUBSUB_ITEM_NODE);
             item.SetAttribute(PUBSUB_ID_ATTRIBUTE, deltaId);
             list.Add(item);
-            iqResponse.PubSub.Add(list);
-            _wildCatClient.XMPPClient.IqFilter.SendIq(iqResponse, OnGetPayload);
+            pubSubIq.PubSub.Add(list);
+            _wildCatClient.XMPPClient.IqFilter.SendIq(pubSubIq, OnGetPayload);
         }
 
         /// <summary>
@@ -1062,7 +1058,7 @@ namespace Elnerex.Wildcat.AceClient.Xmpp.EventHandlers
         internal void OnCreateMapNode(Object sender, IqEventArgs e)
         {
             string mapGuid = string.Empty;
-            string transactionId = e.Iq.GetAttribute("id") != null ? e.Iq.GetAttribute("id").ToString() : string.Empty;
+            string transactionId = e.Iq.GetAttribute("id") != null ? e.Iq.GetAttribute("id") : string.Empty;
             if (transactionId != string.Empty)
             {
                 mapGuid = _wildCatClient.XMPPAsynchronousCommandsManager.GetMapGuidForCommand(transactionId);
@@ -1108,7 +1104,7 @@ namespace Elnerex.Wildcat.AceClient.Xmpp.EventHandlers
         internal void OnCreateAccountNode(Object sender, IqEventArgs e)
         {
             string accountGuid = string.Empty;
-            string transactionId = e.Iq.GetAttribute("id") != null ? e.Iq.GetAttribute("id").ToString() : string.Empty;
+            string transactionId = e.Iq.GetAttribute("id") != null ? e.Iq.GetAttribute("id") : string.Empty;
             if (transactionId != string.Empty)
             {
                 accountGuid = _wildCatClient.XMPPAsynchronousCommandsManager.GetMapGuidForCommand(transactionId);
@@ -1146,7 +1142,6 @@ namespace Elnerex.Wildcat.AceClient.Xmpp.EventHandlers
 
         internal void OnDeletenode(Object sender, IqEventArgs e)
         {
-            var type = e.Iq.Type;
         }
 
         /// <summary>
@@ -1179,7 +1174,6 @@ namespace Elnerex.Wildcat.AceClient.Xmpp.EventHandlers
 
         internal void OnSetOwnership(Object sender, IqEventArgs e)
         {
-            var type = e.Iq.Type;
         }
 
         /// <summary>
@@ -1203,7 +1197,7 @@ namespace Elnerex.Wildcat.AceClient.Xmpp.EventHandlers
                         subId = xmlReader.GetAttribute(PUBSUB_SUBID_ATTRIBUTE);
                         break;
                     }
-                    if (xmlReader.Name == PUBSUB_RETRACT_ATTRIBUTE)
+                    if (xmlReader.Name == PUBSUB_RETRACT_NODE)
                     {
                         mapGuid = xmlReader.GetAttribute(PUBSUB_NODE_ATTRIBUTE);
                         // A retract has no sub id.
@@ -1268,8 +1262,8 @@ namespace Elnerex.Wildcat.AceClient.Xmpp.EventHandlers
             XmppXElement body = new XmppXElement("http://www.w3.org/1999/xhtml", "body");
             XmppXElement list = new XmppXElement(ORDERED_LIST_ELEMENTNAME);
 
-            XmppXElement fileName = new XmppXElement(HEADER_ELEMENTNAME);
-            fileName.Add(_wildCatClient.DisplayName);
+            XmppXElement header = new XmppXElement(HEADER_ELEMENTNAME);
+            header.Add(_wildCatClient.DisplayName);
 
             for (int i = 0; i < _wildCatClient.ApplicationPresenceManager.GetOpenedMapsCount(); i++)
             {
@@ -1289,7 +1283,7 @@ namespace Elnerex.Wildcat.AceClient.Xmpp.EventHandlers
                 }
             }
 
-            body.Add(fileName);
+            body.Add(header);
             body.Add(list);
             html.Add(body);
             presence.Add(html);
@@ -1355,7 +1349,6 @@ namespace Elnerex.Wildcat.AceClient.Xmpp.EventHandlers
 
         internal void OnSendSaveNotification(Object sender, IqEventArgs e)
         {
-            var type = e.Iq.Type;
         }
 
         /// <summary>
