@@ -312,7 +312,7 @@ namespace Elnerex.Wildcat.AceClient.Xmpp.EventHandlers
           // The IQ id is recorded against the node before the IQ is sent, so that the asynchronous
           // reply can be matched to this node. No mapping is stored when the id is missing or
           // empty.
-          string commandId = (createNodeIq.GetAttribute(IQ_ID_ATTRIBUTE) != null) ? createNodeIq.GetAttribute(IQ_ID_ATTRIBUTE) : string.Empty;
+          string commandId = createNodeIq.GetAttribute(IQ_ID_ATTRIBUTE) ?? string.Empty;
           if (commandId != string.Empty)
             _wildcatClient.XMPPAsynchronousCommandsManager.SetCommandForMap(commandId, mapGuid);
           _wildcatClient.XMPPClient.IqFilter.SendIq(createNodeIq, _wildcatClient.PubSubEventHandler.OnCreateMapNode);
@@ -404,7 +404,7 @@ namespace Elnerex.Wildcat.AceClient.Xmpp.EventHandlers
           configure.Add(data);
           Iq createNodeIq = _wildcatClient.PubSubManager.CreateNodeStanza(_wildcatClient.PubSubServiceJid, accountGuid, configure);
 
-          string commandId = (createNodeIq.GetAttribute(IQ_ID_ATTRIBUTE) != null) ? createNodeIq.GetAttribute(IQ_ID_ATTRIBUTE) : string.Empty;
+          string commandId = createNodeIq.GetAttribute(IQ_ID_ATTRIBUTE) ?? string.Empty;
           if (commandId != string.Empty)
             _wildcatClient.XMPPAsynchronousCommandsManager.SetCommandForMap(commandId, accountGuid);
           _wildcatClient.XMPPClient.IqFilter.SendIq(createNodeIq, _wildcatClient.PubSubEventHandler.OnCreateAccountNode);

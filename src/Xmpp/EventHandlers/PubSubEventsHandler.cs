@@ -1058,7 +1058,7 @@ namespace Elnerex.Wildcat.AceClient.Xmpp.EventHandlers
         internal void OnCreateMapNode(Object sender, IqEventArgs e)
         {
             string mapGuid = string.Empty;
-            string transactionId = e.Iq.GetAttribute("id") != null ? e.Iq.GetAttribute("id") : string.Empty;
+            string transactionId = e.Iq.GetAttribute("id") ?? string.Empty;
             if (transactionId != string.Empty)
             {
                 mapGuid = _wildCatClient.XMPPAsynchronousCommandsManager.GetMapGuidForCommand(transactionId);
@@ -1104,7 +1104,7 @@ namespace Elnerex.Wildcat.AceClient.Xmpp.EventHandlers
         internal void OnCreateAccountNode(Object sender, IqEventArgs e)
         {
             string accountGuid = string.Empty;
-            string transactionId = e.Iq.GetAttribute("id") != null ? e.Iq.GetAttribute("id") : string.Empty;
+            string transactionId = e.Iq.GetAttribute("id") ?? string.Empty;
             if (transactionId != string.Empty)
             {
                 accountGuid = _wildCatClient.XMPPAsynchronousCommandsManager.GetMapGuidForCommand(transactionId);
